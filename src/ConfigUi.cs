@@ -1,6 +1,6 @@
 using BepInEx.Configuration;
 
-namespace ChestSnapping
+namespace ChestSnapping.Configuration
 {
     /// <summary>
     /// Tells the in-game configuration UI how to present a setting. The configuration manager reads it

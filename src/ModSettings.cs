@@ -2,7 +2,7 @@ using BepInEx.Configuration;
 using System.Collections;
 using System.Reflection;
 
-namespace ChestSnapping
+namespace ChestSnapping.Configuration
 {
     /// <summary>
     /// ChestSnapping configuration. The actual BepInEx entries are exposed as public static fields for

@@ -2,6 +2,11 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using ChestSnapping.Bootstrap;
+using ChestSnapping.Configuration;
+using ChestSnapping.Features.Snapping.Infrastructure;
+using ChestSnapping.Integrations.Api;
+using ChestSnapping.Integrations.Harmony;
+using ChestSnapping.Presentation.Console;
 using HarmonyLib;
 using Jotunn.Managers;
 using KydlCore.Common;
@@ -88,7 +93,7 @@ namespace ChestSnapping
 
             // This is evaluated before the early return, so a pending API request is taken every
             // frame even when a refresh is already queued.
-            bool immediateRefresh = ChestSnappingApi.TakeRefreshRequest();
+            bool immediateRefresh = ChestRegistry.TakeRefreshRequest();
             if (!_refreshQueued && !immediateRefresh) return;
             // The flag is cleared before refreshing, so a change made during the refresh queues
             // another one.
