@@ -70,6 +70,9 @@ namespace BepInEx.Logging
 {
     public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
 
+    // Named by a using alias in two hook files; nothing is called on it.
+    public static class Logger { }
+
     public class ManualLogSource
     {
         // Every line written, for the host's log window; also echoed to the console.
@@ -80,7 +83,7 @@ namespace BepInEx.Logging
         {
             string line = "[" + level + ": " + SourceName + "] " + data;
             lock (Lines) Lines.Add(line);
-            if (Environment.GetEnvironmentVariable("BEPINEX_LOG_QUIET") == null) Console.Error.WriteLine(line);
+            if (Environment.GetEnvironmentVariable("BEPINEX_LOG_QUIET") == null) System.Console.Error.WriteLine(line);
         }
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);

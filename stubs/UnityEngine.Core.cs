@@ -196,7 +196,14 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
     }
 
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Behaviour
+    {
+        // The stand-in has no frame loop: a coroutine runs to its end at once.
+        public void StartCoroutine(System.Collections.IEnumerator routine)
+        {
+            while (routine.MoveNext()) { }
+        }
+    }
 
     public class Transform : Component, System.Collections.IEnumerable
     {
