@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using ChestSnapping.Core;
 using System.Collections;
 using System.Reflection;
 
@@ -11,6 +12,9 @@ namespace ChestSnapping.Configuration
     /// </summary>
     internal static class ModSettings
     {
+        /// <summary>The plug-in's id, under which the hub keeps its page.</summary>
+        internal const string Guid = Plugin.ModGuid;
+
         /// <summary>
         /// Master switch, shown first in the config UI. Off puts every chest back to vanilla behaviour
         /// (no snap points) — every other toggle is a sub-setting of it.
@@ -54,6 +58,9 @@ namespace ChestSnapping.Configuration
         /// </summary>
         public static ConfigEntry<bool> VisibleBounds;
 
+        /// <summary>On: every chest follows VisibleBounds. Off: each adjusted prefab follows its own Visible Bounds setting.</summary>
+        public static ConfigEntry<bool> GlobalVisibleBounds;
+
         /// <summary>Sub-toggle under Enable Mod: per-prefab shift / grow / per-point tweaks apply. Off measures the chest box as it is.</summary>
         public static ConfigEntry<bool> OffsetsEnable;
 
@@ -64,6 +71,9 @@ namespace ChestSnapping.Configuration
         /// (+X right, +Y up, +Z front); '.' is always the decimal separator.
         /// </summary>
         public static ConfigEntry<string> Adjustments;
+
+        /// <summary>Comma-separated prefab names that have their own "Offsets - prefab" section.</summary>
+        public static ConfigEntry<string> AdjustedPrefabs;
 
         /// <summary>
         /// Lets you place a chest on top of (or next to) another chest without a plank or floor in between.
@@ -178,6 +188,12 @@ namespace ChestSnapping.Configuration
                 true,
                 "Measure the chest box from its colliders AND its closed, visible meshes (not the open lid), because some chests (for example the Grausten chest) have a collider much smaller than what you see, so chests overlapped. Off: colliders only, like version 1.");
 
+            GlobalVisibleBounds = config.Bind(
+                "Prefabs",
+                "Global Visible Bounds",
+                true,
+                "On: every chest follows VisibleBounds. Off: a prefab with an Offsets section follows its own Visible Bounds setting.");
+
             // The default is carried over from the older Offsets/Enable switch.
             OffsetsEnable = config.Bind(
                 "General",
@@ -197,6 +213,12 @@ namespace ChestSnapping.Configuration
                 + "(+X right, +Y up, +Z front), '.' is always the decimal separator. shift moves all points together. grow is added to the half-size of the snap box per axis "
                 + "(0.05 = 10 cm bigger on that axis, negative = smaller). pN adds an offset to a single point, N = 1-14 in Q/E cycling order. "
                 + "Example: MyMod_Crate: shift=0,0.05,0 grow=-0.02,0,-0.02 p5=0,0.1,0");
+
+            AdjustedPrefabs = config.Bind(
+                "Offsets",
+                "Adjusted Prefabs",
+                "",
+                "Comma-separated prefab names that have their own [Offsets - prefab] section. Usually changed with the Offsets tab or the console commands.");
 
             // The default is carried over from the older Stacking/Enable switch.
             StackingEnable = config.Bind(

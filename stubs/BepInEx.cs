@@ -311,3 +311,13 @@ namespace BepInEx.Configuration
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
+
+namespace HarmonyLib
+{
+    // The BepInEx host ships HarmonyX, whose Harmony.UnpatchSelf() the plug-in calls; the served
+    // Lib.Harmony lacks it, so this stands in for it by removing every patch made under this id.
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
