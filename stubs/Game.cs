@@ -116,6 +116,8 @@ public class WearNTear : MonoBehaviour
     }
 
     private bool HaveSupport() => m_support > 0f;
+
+    public float GetSupport() => m_support;
 }
 
 public class Container : MonoBehaviour { }
