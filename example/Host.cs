@@ -182,7 +182,8 @@ namespace ChestSnapping.Example
             string section = text.Substring(0, dot), key = text.Substring(dot + 1, eq - dot - 1).Trim(), value = text.Substring(eq + 1).Trim();
             if (!onDisk)
             {
-                Config[new ConfigDefinition(section, key)].SetSerializedValue(value);
+                if (!Config.TryGetValue(new ConfigDefinition(section, key), out var entry)) return "no setting " + section + "." + key;
+                entry.SetSerializedValue(value);
                 return section + "." + key + " = " + value;
             }
             var path = Config.ConfigFilePath;
@@ -211,11 +212,12 @@ namespace ChestSnapping.Example
         // Another plug-in calling the public API.
         private string Api(string[] w)
         {
+            string name = w.Length > 2 ? w[2] : "";
             switch (w[1])
             {
-                case "register": return "RegisterChest(" + w[2] + ") -> " + ChestSnappingApi.RegisterChest(w[2]);
-                case "unregister": return "UnregisterChest(" + w[2] + ") -> " + ChestSnappingApi.UnregisterChest(w[2]);
-                case "ischest": return "IsChest(" + w[2] + ") -> " + ChestSnappingApi.IsChest(Last(w[2]));
+                case "register": return "RegisterChest(" + name + ") -> " + ChestSnappingApi.RegisterChest(name);
+                case "unregister": return "UnregisterChest(" + name + ") -> " + ChestSnappingApi.UnregisterChest(name);
+                case "ischest": return "IsChest(" + name + ") -> " + ChestSnappingApi.IsChest(Last(name));
                 case "stacking": return "IsStackingOn() -> " + ChestSnappingApi.IsStackingOn();
                 default: return "ApiVersion -> " + ChestSnappingApi.ApiVersion;
             }

@@ -80,10 +80,10 @@ namespace KydlCore.Common
                 .FirstOrDefault(m => m.GetCustomAttribute<TestHookAttribute>()?.Id == id);
             if (hook == null) return "FAIL: no test hook " + id;
             ParameterInfo[] ps = hook.GetParameters();
-            if (args.Length != ps.Length) return "FAIL: " + id + " takes " + ps.Length + " argument(s)";
+            if (args.Length > ps.Length || args.Length < ps.Count(p => !p.IsOptional)) return "FAIL: " + id + " takes " + ps.Length + " argument(s)";
             try
             {
-                object[] values = ps.Select((p, i) => Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+                object[] values = ps.Select((p, i) => i < args.Length ? Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture) : p.DefaultValue).ToArray();
                 object result = hook.Invoke(null, values);
                 if (hook.ReturnType == typeof(void)) return "ok";
                 return Convert.ToString(result, CultureInfo.InvariantCulture) ?? "null";
