@@ -68,14 +68,14 @@ namespace KydlCore.Common
         public TestHookAttribute(string id) { Id = id; }
     }
 
-    // Finds a [TestHook] method by id in the loaded assemblies, converts the string arguments to
+    // Finds a [TestHook] method by id in the loaded plug-ins, converts the string arguments to
     // its parameter types, calls it and reports its result, or FAIL with the exception's message.
     public static class TestHookRunner
     {
         public static string Run(string id, params string[] args)
         {
-            MethodInfo hook = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+            MethodInfo hook = UnityEngine.Object.FindObjectsByType<BepInEx.BaseUnityPlugin>(FindObjectsSortMode.None)
+                .Select(p => p.GetType().Assembly).Distinct().SelectMany(a => a.GetTypes())
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(m => m.GetCustomAttribute<TestHookAttribute>()?.Id == id);
             if (hook == null) return "FAIL: no test hook " + id;
