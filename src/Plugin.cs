@@ -3,6 +3,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using ChestSnapping.Bootstrap;
 using ChestSnapping.Configuration;
+using ChestSnapping.Core;
 using ChestSnapping.Features.Snapping.Infrastructure;
 using ChestSnapping.Integrations.Api;
 using ChestSnapping.Integrations.Harmony;
@@ -40,7 +41,10 @@ namespace ChestSnapping
         {
             // The predicate is read at each log call because DebugLog is bound only later, in
             // ModSettings.Bind; the null check keeps logging before that non-verbose.
-            ModLog.Init(Logger, ModName, () => ModSettings.DebugLog != null && ModSettings.DebugLog.Value);
+            Func<bool> debugOn = () => ModSettings.DebugLog != null && ModSettings.DebugLog.Value;
+            ModLog.Init(Logger, ModName, debugOn);
+            RuleLog.Sink = ModLog.Verbose;
+            RuleLog.DebugOn = debugOn;
             ModLog.Info(ModName + " " + ModVersion + " loaded (dll built " +
                         File.GetLastWriteTime(Assembly.GetExecutingAssembly().Location).ToString("yyyy-MM-dd HH:mm:ss") + ")");
 

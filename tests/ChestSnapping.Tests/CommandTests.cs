@@ -1,6 +1,8 @@
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using BepInEx.Logging;
 using Jotunn.Managers;
 using Xunit;
 
@@ -19,6 +21,17 @@ namespace ChestSnapping.Tests
             string shown = Start("cmd chestsnap_list");
             Assert.Contains("piece_chest_wood                snap points (default)", shown);
             Assert.EndsWith("Add one with: chestsnap_add <prefab_name>", shown);
+        }
+
+        [Fact]
+        public void List_WithTheDebugLogOn_StillListsAndWritesRuleLines_NoneWhenOff()
+        {
+            int start = ManualLogSource.Lines.Count;
+            Start("cmd chestsnap_list");
+            Assert.DoesNotContain(ManualLogSource.Lines.Skip(start), l => l.Contains("Functions.IsOn"));
+            int on = ManualLogSource.Lines.Count;
+            Assert.Contains("piece_chest_wood                snap points (default)", Run("set DebugLog.Enable=true", "cmd chestsnap_list"));
+            Assert.Contains(ManualLogSource.Lines.Skip(on), l => l.Contains("Functions.IsOn"));
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace ChestSnapping.Presentation.Console
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Verbose(string.Format("AddPrefabCommand.Run(args={0})", args));
+                ModLog.Verbose(string.Format("AddPrefabCommand.Run(args={0})", (object)args));
             }
             // Without a name, only the usage line prints.
             if (args == null || args.Length < 1)
@@ -36,7 +36,7 @@ namespace ChestSnapping.Presentation.Console
                 CommandUtil.Print("Usage: chestsnap_add <prefab_name>   (see chestsnap_list)");
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Verbose(string.Format("AddPrefabCommand.Run: returns - inputs (args={0})", args));
+                    ModLog.Verbose(string.Format("AddPrefabCommand.Run: returns - inputs (args={0})", (object)args));
                 }
                 return;
             }
@@ -48,7 +48,7 @@ namespace ChestSnapping.Presentation.Console
                 CommandUtil.Print("'" + name + "' already gets snap points.");
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Verbose(string.Format("AddPrefabCommand.Run: returns - inputs (args={0})", args));
+                    ModLog.Verbose(string.Format("AddPrefabCommand.Run: returns - inputs (args={0})", (object)args));
                 }
                 return;
             }

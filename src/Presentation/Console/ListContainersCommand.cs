@@ -30,7 +30,7 @@ namespace ChestSnapping.Presentation.Console
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Verbose(string.Format("ListContainersCommand.Run(args={0})", args));
+                ModLog.Verbose(string.Format("ListContainersCommand.Run(args={0})", (object)args));
             }
             // Prefabs come from ZNetScene, which is null in the main menu.
             if (ZNetScene.instance == null)
@@ -38,7 +38,7 @@ namespace ChestSnapping.Presentation.Console
                 CommandUtil.Print("Load into a world first (prefabs are not available in the main menu).");
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Verbose(string.Format("ListContainersCommand.Run: returns - inputs (args={0})", args));
+                    ModLog.Verbose(string.Format("ListContainersCommand.Run: returns - inputs (args={0})", (object)args));
                 }
                 return;
             }
