@@ -26,6 +26,15 @@ namespace ChestSnapping.Tests
         }
 
         [Fact]
+        public void ClearArea_RemovesThePiecesNearThePlayerOnly()
+        {
+            string cleared = Run("world", "load", "place piece_chest_wood 1 0 0", "place piece_chest_private 10 0 0", "hook chestsnapping.clearArea 5",
+                "points piece_chest_wood", "points piece_chest_private", "hook chestsnapping.areaBusy");
+            Assert.EndsWith("chestsnapping.clearArea -> started\nno placed piece_chest_wood\n14 snap points, box (1.4, 0.9, 0.8), first $chestsnap_bottom_front_left at (-0.7, 0, 0.4), 0 markers\n"
+                + "chestsnapping.areaBusy -> False", cleared);
+        }
+
+        [Fact]
         public void StackAndPlacedHooks_PlaceMeasureAndClearRealPieces()
         {
             string stacked = Run("world", "load", "place piece_chest_wood 0 0 0", "hook chestsnapping.stackNew piece_chest_private piece_chest_wood 0",
