@@ -22,7 +22,7 @@ namespace ChestSnapping
         private static readonly HashSet<string> Registered = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Volatile because TakeRefreshRequest reads and clears it without taking the lock.
+        /// Set and cleared under the lock; volatile so a read outside it sees the latest value.
         /// </summary>
         private static volatile bool _refreshPending;
 
@@ -106,9 +106,12 @@ namespace ChestSnapping
         internal static bool TakeRefreshRequest()
         {
             // Reports whether any change happened since the previous call, then clears the flag.
-            bool pending = _refreshPending;
-            _refreshPending = false;
-            return pending;
+            lock (Gate)
+            {
+                bool pending = _refreshPending;
+                _refreshPending = false;
+                return pending;
+            }
         }
     }
 }

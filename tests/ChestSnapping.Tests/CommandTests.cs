@@ -63,6 +63,14 @@ namespace ChestSnapping.Tests
         }
 
         [Fact]
+        public void ShiftHook_WithAPaddedName_KeepsTheOtherAdjustments()
+        {
+            Start("cmd chestsnap_grow piece_chest_wood 0.1 0 0");
+            Assert.Equal("True", KydlCore.Common.TestHookRunner.Run("chestsnapping.adjustSetShiftY", " piece_chest_wood ", "0.3"));
+            Assert.EndsWith("14 snap points, box (1.6, 0.9, 0.8), first $chestsnap_bottom_front_left at (-0.8, 0.3, 0.4), 0 markers", Run("update", "points piece_chest_wood"));
+        }
+
+        [Fact]
         public void Grow_WidensTheBox_UsageForAWordInsteadOfANumber()
         {
             string grown = Start("cmd chestsnap_grow piece_chest_wood 0.1 0 0", "update", "points piece_chest_wood", "cmd chestsnap_grow piece_chest_wood x");

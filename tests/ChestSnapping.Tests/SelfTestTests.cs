@@ -26,6 +26,14 @@ namespace ChestSnapping.Tests
         }
 
         [Fact]
+        public void PlacementStatus_LeavesNoCloneBehind_EvenWhenTheAimedPieceIsMissing()
+        {
+            Assert.Equal("chestsnapping.placementStatus -> FAIL: no placed piece piece_chest near the player\nchestsnapping.liftPieces -> levelled 1",
+                Run("world", "load", "place piece_chest_wood 0 0 0", "hook chestsnapping.placementStatus piece_chest_wood piece_chest", "hook chestsnapping.liftPieces piece_chest_wood 0")
+                    .Split('\n', 4)[3]);
+        }
+
+        [Fact]
         public void ClearArea_RemovesThePiecesNearThePlayerOnly()
         {
             string cleared = Run("world", "load", "place piece_chest_wood 1 0 0", "place piece_chest_private 10 0 0", "hook chestsnapping.clearArea 5",

@@ -182,10 +182,14 @@ public static class ChestRegistry
     /// the flag</summary>
     internal static bool TakeRefreshRequest()
     {
-        // The flag is read and then cleared. Example: two registers followed by one call return
-        // true, and the next call returns false.
-        var pending = _refreshPending;
-        _refreshPending = false;
+        // The flag is read and then cleared under the lock, so a register in between is not lost.
+        // Example: two registers followed by one call return true, and the next call returns false.
+        bool pending;
+        lock (Gate)
+        {
+            pending = _refreshPending;
+            _refreshPending = false;
+        }
 
         if (RuleLog.IsOn())
         {

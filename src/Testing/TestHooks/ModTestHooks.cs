@@ -225,14 +225,15 @@ namespace ChestSnapping.Testing.TestHooks
             Player player = Player.m_localPlayer;
             if (player == null) throw new HookFailure("no local player (no world loaded?)");
             var source = Prefab(prefab);
+            // Aimed before the clone is made, so a missing piece or camera leaves no clone behind.
+            Transform cam = AimCameraAtPiece(player, aim);
+            Vector3 camPos = cam.position;
+            Quaternion camRot = cam.rotation;
+
             ZNetView.m_forceDisableInit = true;
             GameObject ghost;
             try { ghost = UnityEngine.Object.Instantiate(source); }
             finally { ZNetView.m_forceDisableInit = false; }
-
-            Transform cam = AimCameraAtPiece(player, aim);
-            Vector3 camPos = cam.position;
-            Quaternion camRot = cam.rotation;
 
             // Every transform in the clone, inactive ones included, goes onto the ghost layer, so
             // the clone is layered like a held placement ghost instead of a placed piece.

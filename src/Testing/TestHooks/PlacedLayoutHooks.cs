@@ -199,10 +199,11 @@ namespace ChestSnapping.Testing.TestHooks
             var origin = new Vector3(box.center.x, box.min.y + 0.05f, box.center.z);
             bool found = false;
             // RaycastAll gives no guaranteed hit order, so every hit is checked. Hits on this
-            // piece's own colliders are ignored, and any other collider counts as support.
+            // piece's own colliders and on triggers are ignored, and any other collider counts as
+            // support.
             foreach (var hit in Physics.RaycastAll(origin, Vector3.down, GroundProbe))
             {
-                found = !hit.collider.transform.IsChildOf(piece);
+                found = !hit.collider.isTrigger && !hit.collider.transform.IsChildOf(piece);
                 if (found) break;
             }
             if (RuleLog.IsOn()) ModLog.Verbose($"PlacedLayoutHooks.RestsOnSomething: returns {found} (piece={piece})");

@@ -273,9 +273,10 @@ namespace ChestSnapping.Testing.TestHooks
 			report += " | scale " + ghost.transform.localScale.ToString("0.000");
 
 			// Both copies are destroyed only after the report is built. Object.Destroy takes
-			// effect at the end of the frame.
+			// effect at the end of the frame. The placed copy initialised normally, so the scene
+			// destroys it together with its world object.
 			UnityEngine.Object.Destroy(ghost);
-			UnityEngine.Object.Destroy(placed);
+			ZNetScene.instance.Destroy(placed);
 			return report;
 		}
 		// The snap point indices pointCompare samples.

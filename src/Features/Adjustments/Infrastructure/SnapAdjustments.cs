@@ -162,7 +162,7 @@ namespace ChestSnapping.Features.Adjustments.Infrastructure {
             }
 
             AdjustmentSections.Ensure();
-            var found               = prefab is not null && AdjustmentSections.Cache.TryGetValue(prefab, out var adjustment) ? adjustment : null;
+            var found               = prefab is not null && AdjustmentSections.Cache.TryGetValue(prefab.Trim(), out var adjustment) ? adjustment : null;
 
             if (RuleLog.IsOn()) {
                 ModLog.Every("SnapAdjustments.Get:250", RuleLog.StatusSeconds, $"SnapAdjustments.Get: returns {found}");

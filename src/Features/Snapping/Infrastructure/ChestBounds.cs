@@ -46,12 +46,14 @@ internal static class ChestBounds
         if (wanted)
         {
             // An inactive box is a leftover from the disable branch. Destroy only takes effect at
-            // the end of the frame, so it is renamed so that root.Find in EnsureVisibleBox stops
-            // seeing it and a fresh box can be made.
+            // the end of the frame, so it is renamed and taken off the root so that neither
+            // root.Find nor the collider measurement in EnsureVisibleBox sees it and a fresh box
+            // can be made.
             if (box != null && !box.gameObject.activeSelf)
             {
                 Object.Destroy(box.gameObject);
                 box.name = "ChestSnapVisibleBoxOld";
+                box.SetParent(null);
             }
 
             // An active box already present makes EnsureVisibleBox do nothing.
