@@ -123,7 +123,7 @@ public static class ChestRegistry
     {
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestRegistry.IsChest",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestRegistry.IsChest",
                 message: $"ChestRegistry.IsChest(chest={chest})");
         }
 
@@ -131,7 +131,7 @@ public static class ChestRegistry
         var result = chest != null && ChestIdentity.IsChest(chest);
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestRegistry.IsChest:69",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestRegistry.IsChest:69",
                 message: $"ChestRegistry.IsChest: returns {result}");
         }
 
@@ -161,7 +161,7 @@ public static class ChestRegistry
 
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestRegistry.Contains",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestRegistry.Contains",
                 message: $"ChestRegistry.Contains(prefabName={prefabName})");
         }
 
@@ -170,7 +170,7 @@ public static class ChestRegistry
             var result = Registered.Contains(prefabName);
             if (RuleLog.IsOn())
             {
-                ModLog.Every(flow: 2, key: "ChestRegistry.Contains:83",
+                ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestRegistry.Contains:83",
                     message: $"ChestRegistry.Contains: returns {result}");
             }
 
@@ -193,7 +193,7 @@ public static class ChestRegistry
 
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestRegistry.TakeRefreshRequest:92",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestRegistry.TakeRefreshRequest:92",
                 message: $"ChestRegistry.TakeRefreshRequest: returns {pending}");
         }
 

@@ -34,7 +34,7 @@ namespace ChestSnapping.Integrations.Harmony
             {
                 ModLog.Error("PatchInstaller: Harmony PatchAll failed - chests get no snap points. " + e.GetType().Name + ": " + e.Message);
                 if (RuleLog.IsOn())
-                    ModLog.Every("PatchInstaller.Apply:37", 2, $"{nameof(PatchInstaller)}.{nameof(Apply)}: returns {result} after {patched} patched method(s) - inputs " + $"(harmony={harmony}, assembly={assembly})");
+                    ModLog.Every("PatchInstaller.Apply:37", RuleLog.StatusSeconds, $"{nameof(PatchInstaller)}.{nameof(Apply)}: returns {result} after {patched} patched method(s) - inputs " + $"(harmony={harmony}, assembly={assembly})");
                 return result;
             }
         }

@@ -15,7 +15,7 @@ namespace ChestSnapping.Integrations.Harmony
         internal static void Postfix(Piece __instance)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(PieceAwakePatch) + ".Postfix", 2, $"{nameof(PieceAwakePatch)}.{nameof(Postfix)}(__instance={__instance})");
+                ModLog.Every(nameof(PieceAwakePatch) + ".Postfix", RuleLog.StatusSeconds, $"{nameof(PieceAwakePatch)}.{nameof(Postfix)}(__instance={__instance})");
             ChestSnapPoints.Apply(__instance, false);
         }
     }

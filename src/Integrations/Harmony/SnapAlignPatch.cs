@@ -34,7 +34,7 @@ namespace ChestSnapping.Integrations.Harmony
             if (!Eligible(__result, ghost, b) || !TryFindTarget(ghost, b, out target))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("SnapAlignPatch.Postfix:28", 2, $"{nameof(SnapAlignPatch)}.{nameof(Postfix)}: returns - inputs (__result={__result}, ghost={ghost}, " + $"b={b})");
+                    ModLog.Every("SnapAlignPatch.Postfix:28", RuleLog.StatusSeconds, $"{nameof(SnapAlignPatch)}.{nameof(Postfix)}: returns - inputs (__result={__result}, ghost={ghost}, " + $"b={b})");
                 return;
             }
             float wanted = ghost.eulerAngles.y;
@@ -42,7 +42,7 @@ namespace ChestSnapping.Integrations.Harmony
             if (Mathf.Abs(ChestAlignment.Delta(yaw, wanted)) < TurnTolerance)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("SnapAlignPatch.Postfix:64", 2, $"{nameof(SnapAlignPatch)}.{nameof(Postfix)}: returns - inputs (__result={__result}, ghost={ghost}, " + $"b={b})");
+                    ModLog.Every("SnapAlignPatch.Postfix:64", RuleLog.StatusSeconds, $"{nameof(SnapAlignPatch)}.{nameof(Postfix)}: returns - inputs (__result={__result}, ghost={ghost}, " + $"b={b})");
                 return;
             }
             // Only yaw is kept; any pitch or roll on the ghost is reset to zero.
@@ -57,7 +57,7 @@ namespace ChestSnapping.Integrations.Harmony
             bool transformsKnown = ghost != null && b != null;
             bool result = snapped && featureOn && transformsKnown;
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(SnapAlignPatch) + "." + nameof(Eligible), 2, $"{nameof(SnapAlignPatch)}.{nameof(Eligible)}: returns {result} (snapped={snapped}, featureOn={featureOn}, " + $"transformsKnown={transformsKnown})");
+                ModLog.Every(nameof(SnapAlignPatch) + "." + nameof(Eligible), RuleLog.StatusSeconds, $"{nameof(SnapAlignPatch)}.{nameof(Eligible)}: returns {result} (snapped={snapped}, featureOn={featureOn}, " + $"transformsKnown={transformsKnown})");
             return result;
         }
 
@@ -69,7 +69,7 @@ namespace ChestSnapping.Integrations.Harmony
             target = ghostIsChest ? b.GetComponentInParent<Piece>() : null;
             bool result = target != null && ChestIdentity.IsChest(target.gameObject);
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(SnapAlignPatch) + "." + nameof(TryFindTarget), 2, $"{nameof(SnapAlignPatch)}.{nameof(TryFindTarget)}: returns {result} (ghost={ghost}, ghostIsChest={ghostIsChest}, " + $"target={target})");
+                ModLog.Every(nameof(SnapAlignPatch) + "." + nameof(TryFindTarget), RuleLog.StatusSeconds, $"{nameof(SnapAlignPatch)}.{nameof(TryFindTarget)}: returns {result} (ghost={ghost}, ghostIsChest={ghostIsChest}, " + $"target={target})");
             return result;
         }
     }

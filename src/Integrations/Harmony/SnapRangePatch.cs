@@ -22,7 +22,7 @@ namespace ChestSnapping.Integrations.Harmony
             if (!ModSettings.PrefabsOn || ghost == null || !ChestIdentity.IsChest(ghost.gameObject))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("SnapRangePatch.Prefix:28", 2, $"{nameof(SnapRangePatch)}.{nameof(Prefix)}: returns - inputs (ghost={ghost}, " + $"maxSnapDistance={maxSnapDistance})");
+                    ModLog.Every("SnapRangePatch.Prefix:28", RuleLog.StatusSeconds, $"{nameof(SnapRangePatch)}.{nameof(Prefix)}: returns - inputs (ghost={ghost}, " + $"maxSnapDistance={maxSnapDistance})");
                 return;
             }
             float widened = Mathf.Max(maxSnapDistance, Mathf.Min(ModSettings.SnapRange.Value, SnapSize.Of(ghost.gameObject) * 0.6f));
@@ -31,7 +31,7 @@ namespace ChestSnapping.Integrations.Harmony
             if (widened <= maxSnapDistance)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("SnapRangePatch.Prefix:45", 2, $"{nameof(SnapRangePatch)}.{nameof(Prefix)}: returns - inputs (ghost={ghost}, " + $"maxSnapDistance={maxSnapDistance})");
+                    ModLog.Every("SnapRangePatch.Prefix:45", RuleLog.StatusSeconds, $"{nameof(SnapRangePatch)}.{nameof(Prefix)}: returns - inputs (ghost={ghost}, " + $"maxSnapDistance={maxSnapDistance})");
                 return;
             }
 
@@ -51,14 +51,14 @@ namespace ChestSnapping.Integrations.Harmony
         internal static float Of(GameObject go)
         {
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(SnapSize) + "." + nameof(Of), 2, $"{nameof(SnapSize)}.{nameof(Of)}(go={go})");
+                ModLog.Every(nameof(SnapSize) + "." + nameof(Of), RuleLog.StatusSeconds, $"{nameof(SnapSize)}.{nameof(Of)}(go={go})");
 
             string prefab = ChestIdentity.GetPrefabName(go);
             float result;
             if (Cache.TryGetValue(prefab, out result))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("SnapSize.Of:73", 2, $"{nameof(SnapSize)}.{nameof(Of)}: returns {result} (cached)");
+                    ModLog.Every("SnapSize.Of:73", RuleLog.StatusSeconds, $"{nameof(SnapSize)}.{nameof(Of)}: returns {result} (cached)");
                 return result;
             }
 
@@ -68,7 +68,7 @@ namespace ChestSnapping.Integrations.Harmony
             result = ChestBounds.TryGetLocalBounds(go.transform, out localBounds) ? Mathf.Max(localBounds.size.x, localBounds.size.z) : float.MaxValue;
             Cache[prefab] = result;
             if (RuleLog.IsOn())
-                ModLog.Every("SnapSize.Of:88", 2, $"{nameof(SnapSize)}.{nameof(Of)}: returns {result}");
+                ModLog.Every("SnapSize.Of:88", RuleLog.StatusSeconds, $"{nameof(SnapSize)}.{nameof(Of)}: returns {result}");
             return result;
         }
     }

@@ -72,7 +72,7 @@ internal static class StackingPatch
             // This whole branch only logs; the early return has nothing left to skip.
             if (RuleLog.IsOn())
             {
-                ModLog.Every(flow: 2, key: "StackingPatch.Prefix:50",
+                ModLog.Every(flow: RuleLog.StatusSeconds, key: "StackingPatch.Prefix:50",
                     message: $"StackingPatch.Prefix: returns - inputs " +
                         $"(___m_placementGhost={___m_placementGhost}, " +
                         $"___m_placeRayMask={___m_placeRayMask}, ___m_placeWaterRayMask={___m_placeWaterRayMask})");
@@ -101,7 +101,7 @@ internal static class StackingPatch
 
             if (RuleLog.IsOn())
             {
-                ModLog.Every(flow: 2, key: "StackingPatch.TryAim",
+                ModLog.Every(flow: RuleLog.StatusSeconds, key: "StackingPatch.TryAim",
                     message: $"StackingPatch.TryAim: returns {isChest} (ghost={ghost}, " +
                         $"ready={ready}, hitPiece={hitPiece})");
             }
@@ -187,7 +187,7 @@ internal static class StackingPatch
     {
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "State.Decide",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "State.Decide",
                 message: $"State.Decide(ghost={ghost}, hitPiece={hitPiece})");
         }
 
@@ -203,7 +203,7 @@ internal static class StackingPatch
 
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "State.Decide:175",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "State.Decide:175",
                 message: $"State.Decide: returns {decision} (inputsKnown={ready}, wear={wear})");
         }
 

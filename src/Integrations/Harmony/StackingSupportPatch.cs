@@ -59,7 +59,7 @@ internal static class StackingSupportPatch
     {
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "StackingSupportPatch.Supports",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "StackingSupportPatch.Supports",
                 message: $"StackingSupportPatch.Supports(neighbour={neighbour}, self={self})");
         }
 
@@ -69,7 +69,7 @@ internal static class StackingSupportPatch
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every(flow: 2, key: "StackingSupportPatch.Supports:70",
+                ModLog.Every(flow: RuleLog.StatusSeconds, key: "StackingSupportPatch.Supports:70",
                     message: $"StackingSupportPatch.Supports: returns the field " +
                         $"m_supports={neighbour.m_supports} - inputs " +
                         $"(neighbour={neighbour}, self={self}, stackingOn={ModSettings.StackingOn})");
@@ -84,7 +84,7 @@ internal static class StackingSupportPatch
         var supports = ChestIdentity.IsChest(self.gameObject) && ChestIdentity.IsChest(neighbour.gameObject);
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "StackingSupportPatch.Supports:53",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "StackingSupportPatch.Supports:53",
                 message: $"StackingSupportPatch.Supports: returns {supports}");
         }
 

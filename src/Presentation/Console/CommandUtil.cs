@@ -34,7 +34,7 @@ namespace ChestSnapping.Presentation.Console
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CommandUtil.TryParseFloat", 2d, "CommandUtil.TryParseFloat(s=" + s + ")");
+                ModLog.Every("CommandUtil.TryParseFloat", RuleLog.StatusSeconds, "CommandUtil.TryParseFloat(s=" + s + ")");
             }
             // A comma becomes a dot before invariant parsing, so "0,25" reads as 0.25, while
             // "1,000.5" becomes "1.000.5" and fails. The string must not be null, since Replace is
@@ -42,7 +42,7 @@ namespace ChestSnapping.Presentation.Console
             bool ok = float.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CommandUtil.TryParseFloat:25", 2d, "CommandUtil.TryParseFloat: returns " + ok);
+                ModLog.Every("CommandUtil.TryParseFloat:25", RuleLog.StatusSeconds, "CommandUtil.TryParseFloat: returns " + ok);
             }
             return ok;
         }
@@ -53,7 +53,7 @@ namespace ChestSnapping.Presentation.Console
 
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CommandUtil.TryParseVector", 2d,
+                ModLog.Every("CommandUtil.TryParseVector", RuleLog.StatusSeconds,
                              "CommandUtil.TryParseVector(args=" + args + ", start=" + start + ")");
             }
             v = Vector3.zero;
@@ -75,7 +75,7 @@ namespace ChestSnapping.Presentation.Console
             }
             if (RuleLog.IsOn())
             {
-                ModLog.Every("CommandUtil.TryParseVector:87", 2d,
+                ModLog.Every("CommandUtil.TryParseVector:87", RuleLog.StatusSeconds,
                     $"CommandUtil.TryParseVector: returns {ok}, v={v} - inputs (args={args?.Length ?? 0} word(s), " +
                     $"start={start})");
             }

@@ -66,7 +66,7 @@ namespace ChestSnapping.Testing.TestHooks
         /// <summary>Whether a feature's Hub tab shows.</summary>
         [TestHook("chestsnapping.tabRegistered")]
         internal static bool TabRegistered(string id)
-            => KyHub.HasTab("com.velvemex.ChestSnapping", id);
+            => KyHub.HasTab(ModSettings.Guid, id);
 
         /// <summary>Runs the in-game test battery (InGameTests) via the Lab Test button.</summary>
         [TestHook("chestsnapping.selftest")]
@@ -172,7 +172,7 @@ namespace ChestSnapping.Testing.TestHooks
         {
             // Transform.Find with a plain name searches direct children only. activeSelf ignores
             // the parent's state, and an inactive overlay counts as absent.
-            var overlay = chest.transform.Find("ChestSnapVisibleBox");
+            var overlay = chest.transform.Find(ChestBounds.VisibleBoxName);
             return overlay != null && overlay.gameObject.activeSelf;
         }
 

@@ -115,13 +115,13 @@ namespace ChestSnapping.Features.Adjustments.Infrastructure {
         /// </summary>
         internal static void Ensure() {
             if (RuleLog.IsOn()) {
-                ModLog.Every("AdjustmentSections.Ensure", 2d, "AdjustmentSections.Ensure(): config bound " + (Config != null) + ", stale " + Stale);
+                ModLog.Every("AdjustmentSections.Ensure", RuleLog.StatusSeconds, "AdjustmentSections.Ensure(): config bound " + (Config != null) + ", stale " + Stale);
             }
             // Without a config there is nothing to bind, and a cache that isn't stale already
             // matches the entries.
             if (Config == null || !Stale) {
                 if (RuleLog.IsOn()) {
-                    ModLog.Every("AdjustmentSections.Ensure:447", 2d, "AdjustmentSections.Ensure: returns - config bound " + (Config != null) + ", stale " + Stale + " (line 447)");
+                    ModLog.Every("AdjustmentSections.Ensure:447", RuleLog.StatusSeconds, "AdjustmentSections.Ensure: returns - config bound " + (Config != null) + ", stale " + Stale + " (line 447)");
                 }
                 return;
             }
@@ -193,7 +193,7 @@ namespace ChestSnapping.Features.Adjustments.Infrastructure {
             // Order is 1000 - n: Visible Bounds (n 0) gets 1000, Shift X 999, Grow X (n 4) 996,
             // and the Y of point index 2 (n = 7 + 6 + 1 = 14) gets 986.
             ConfigurationManagerAttributes attributes = new ConfigurationManagerAttributes {
-                Order = 1000 - n
+                Order = ConfigOrder.FirstOrder - n
             };
             if (RuleLog.IsOn()) {
                 ModLog.Verbose("AdjustmentSections.OrderOf: returns order " + attributes.Order + " for entry " + n);
@@ -216,7 +216,7 @@ namespace ChestSnapping.Features.Adjustments.Infrastructure {
             AdjustmentEntries e = new AdjustmentEntries();
             // The default is the global VisibleBounds value at bind time, or false while that
             // setting doesn't exist yet.
-            e.Visible = Config.Bind(section, "Visible Bounds", ModSettings.VisibleBounds != null && ModSettings.VisibleBounds.Value, new ConfigDescription(
+            e.Visible = Config.Bind(section, AdjustmentKeys.VisibleBoundsKey, ModSettings.VisibleBounds != null && ModSettings.VisibleBounds.Value, new ConfigDescription(
                 "Measure the snap box of " + prefab + " from its colliders AND its closed, visible "
                 + "meshes (not the open lid). Used for this prefab when [Prefabs] Global Visible Bounds "
                 + "is off; when that is on, every chest follows [Prefabs] VisibleBounds instead.",

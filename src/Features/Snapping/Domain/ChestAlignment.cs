@@ -21,7 +21,7 @@ namespace ChestSnapping.Features.Snapping.Domain {
         /// </summary>
         internal static float AlignedYaw(float ghostYaw, float targetYaw) {
             if (RuleLog.IsOn()) {
-                RuleLog.Every("ChestAlignment.AlignedYaw", 2d, "ChestAlignment.AlignedYaw(ghostYaw=" + ghostYaw + ", targetYaw=" + targetYaw + ")");
+                RuleLog.Every("ChestAlignment.AlignedYaw", RuleLog.StatusSeconds, "ChestAlignment.AlignedYaw(ghostYaw=" + ghostYaw + ", targetYaw=" + targetYaw + ")");
             }
             // Example: ghost 55 and target 10 give a delta of 45, which is 0.5 steps, rounded away
             // from zero to 1, so the result is 100. Ghost 350 and target 10 give a delta of -20
@@ -34,7 +34,7 @@ namespace ChestSnapping.Features.Snapping.Domain {
             aligned %= FullTurn;
             float result = aligned < 0f ? aligned + FullTurn : aligned;
             if (RuleLog.IsOn()) {
-                RuleLog.Every("ChestAlignment.AlignedYaw:24", 2d, "ChestAlignment.AlignedYaw: returns " + result);
+                RuleLog.Every("ChestAlignment.AlignedYaw:24", RuleLog.StatusSeconds, "ChestAlignment.AlignedYaw: returns " + result);
             }
             return result;
         }
@@ -42,7 +42,7 @@ namespace ChestSnapping.Features.Snapping.Domain {
         /// <summary>The smallest signed difference between two yaws, in -180..180.</summary>
         internal static float Delta(float a, float b) {
             if (RuleLog.IsOn()) {
-                RuleLog.Every("ChestAlignment.Delta", 2d, "ChestAlignment.Delta(a=" + a + ", b=" + b + ")");
+                RuleLog.Every("ChestAlignment.Delta", RuleLog.StatusSeconds, "ChestAlignment.Delta(a=" + a + ", b=" + b + ")");
             }
             // C# % keeps the dividend's sign, so the remainder lies in -360..360 and one
             // correction brings it into range: a 10 and b 350 give -340, then 20. Exactly 180 and
@@ -55,7 +55,7 @@ namespace ChestSnapping.Features.Snapping.Domain {
                 delta += FullTurn;
             }
             if (RuleLog.IsOn()) {
-                RuleLog.Every("ChestAlignment.Delta:65", 2d, "ChestAlignment.Delta: returns " + delta);
+                RuleLog.Every("ChestAlignment.Delta:65", RuleLog.StatusSeconds, "ChestAlignment.Delta: returns " + delta);
             }
             return delta;
         }

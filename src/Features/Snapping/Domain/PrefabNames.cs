@@ -20,14 +20,14 @@ namespace ChestSnapping.Features.Snapping.Domain {
         /// <summary>The list's names - empty and whitespace-only parts are dropped.</summary>
         internal static HashSet<string> Parse(string csv) {
             if (RuleLog.IsOn()) {
-                RuleLog.Every("PrefabNames.Parse", 2d, "PrefabNames.Parse(csv=" + csv + ")");
+                RuleLog.Every("PrefabNames.Parse", RuleLog.StatusSeconds, "PrefabNames.Parse(csv=" + csv + ")");
             }
             // The set is case-insensitive, so "Chest, chest" yields one name; null or whitespace
             // input returns this set empty.
             HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (string.IsNullOrWhiteSpace(csv)) {
                 if (RuleLog.IsOn()) {
-                    RuleLog.Every("PrefabNames.Parse:31", 2d, "PrefabNames.Parse: returns " + names);
+                    RuleLog.Every("PrefabNames.Parse:31", RuleLog.StatusSeconds, "PrefabNames.Parse: returns " + names);
                 }
                 return names;
             }
@@ -42,7 +42,7 @@ namespace ChestSnapping.Features.Snapping.Domain {
                 }
             }
             if (RuleLog.IsOn()) {
-                RuleLog.Every("PrefabNames.Parse:51", 2d, "PrefabNames.Parse: returns " + names);
+                RuleLog.Every("PrefabNames.Parse:51", RuleLog.StatusSeconds, "PrefabNames.Parse: returns " + names);
             }
             return names;
         }
@@ -54,12 +54,12 @@ namespace ChestSnapping.Features.Snapping.Domain {
         /// </summary>
         internal static string StripClone(string objectName) {
             if (RuleLog.IsOn()) {
-                RuleLog.Every("PrefabNames.StripClone", 2d, "PrefabNames.StripClone(objectName=" + objectName + ")");
+                RuleLog.Every("PrefabNames.StripClone", RuleLog.StatusSeconds, "PrefabNames.StripClone(objectName=" + objectName + ")");
             }
             if (objectName == null) {
                 string stripped = string.Empty;
                 if (RuleLog.IsOn()) {
-                    RuleLog.Every("PrefabNames.StripClone:44", 2d, "PrefabNames.StripClone: returns '" + stripped + "' - the object name is "
+                    RuleLog.Every("PrefabNames.StripClone:44", RuleLog.StatusSeconds, "PrefabNames.StripClone: returns '" + stripped + "' - the object name is "
                         + (objectName ?? "null"));
                 }
                 return stripped;

@@ -17,7 +17,7 @@ namespace ChestSnapping.Features.Snapping.Domain {
         /// </summary>
         internal static bool Effective(bool global, bool globalValue, bool? prefabValue) {
             if (RuleLog.IsOn()) {
-                RuleLog.Every("VisibleBoundsRules.Effective", 2d, "VisibleBoundsRules.Effective(global=" + global
+                RuleLog.Every("VisibleBoundsRules.Effective", RuleLog.StatusSeconds, "VisibleBoundsRules.Effective(global=" + global
                     + ", globalValue=" + globalValue + ", prefabValue=" + prefabValue + ")");
             }
             // || binds tighter than ?:, so the global value wins when the switch is on or the
@@ -25,7 +25,7 @@ namespace ChestSnapping.Features.Snapping.Domain {
             // false) gives true, and (false, true, null) gives true.
             bool value = global || !prefabValue.HasValue ? globalValue : prefabValue.Value;
             if (RuleLog.IsOn()) {
-                RuleLog.Every("VisibleBoundsRules.Effective:24", 2d, "VisibleBoundsRules.Effective: returns " + value + " (global switch " + global + ", global "
+                RuleLog.Every("VisibleBoundsRules.Effective:24", RuleLog.StatusSeconds, "VisibleBoundsRules.Effective: returns " + value + " (global switch " + global + ", global "
                     + "value " + globalValue + ", prefab value " + prefabValue + ") (line 24)");
             }
             return value;

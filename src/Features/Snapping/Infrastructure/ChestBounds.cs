@@ -35,7 +35,7 @@ internal static class ChestBounds
     {
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.SyncVisibleBox",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.SyncVisibleBox",
                 message: $"ChestBounds.SyncVisibleBox(root={root}, prefabName={prefabName})");
         }
 
@@ -70,7 +70,7 @@ internal static class ChestBounds
 
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.SyncVisibleBox:done",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.SyncVisibleBox:done",
                 message: $"ChestBounds.SyncVisibleBox: {prefabName} wants the visible box {wanted}, box " +
                     $"present {box != null}");
         }
@@ -90,7 +90,7 @@ internal static class ChestBounds
             }
             if(RuleLog.IsOn())
             {
-                ModLog.Every(flow: 2, key: "ChestBounds.TryComputePositions:475",
+                ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.TryComputePositions:475",
                     message: $"ChestBounds.TryComputePositions: returns {positions != null} - inputs (root={root}, " +
                         $"prefabName={prefabName})");
             }
@@ -103,7 +103,7 @@ internal static class ChestBounds
         positions = ComputePositions(bounds, SnapAdjustments.Active(prefabName));
         if(RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.TryComputePositions:487",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.TryComputePositions:487",
                 message: $"ChestBounds.TryComputePositions: returns {positions != null} - inputs (root={root}, " +
                     $"prefabName={prefabName})");
         }
@@ -117,7 +117,7 @@ internal static class ChestBounds
     {
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.ComputePositions",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.ComputePositions",
                 message: $"ChestBounds.ComputePositions(bounds={bounds}, adj={adj})");
         }
 
@@ -149,7 +149,7 @@ internal static class ChestBounds
 
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.ComputePositions:246",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.ComputePositions:246",
                 message: $"ChestBounds.ComputePositions: returns {points}");
         }
 
@@ -161,7 +161,7 @@ internal static class ChestBounds
     {
         if(RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.TryGetLocalBounds.settings",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.TryGetLocalBounds.settings",
                 message: $"ChestBounds.TryGetLocalBounds(root={root}): measuring with the visible-mesh setting of the " +
                     "prefab");
         }
@@ -170,7 +170,7 @@ internal static class ChestBounds
         var result = TryGetLocalBounds(root, out bounds, null);
         if(RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.TryGetLocalBounds.settings:257",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.TryGetLocalBounds.settings:257",
                 message: $"ChestBounds.TryGetLocalBounds: returns {result} for {root}");
         }
         return result;
@@ -183,7 +183,7 @@ internal static class ChestBounds
     {
         if(RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.TryGetLocalBounds",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.TryGetLocalBounds",
                 message: $"ChestBounds.TryGetLocalBounds(root={root}, forceVisible={forceVisible})");
         }
 
@@ -205,7 +205,7 @@ internal static class ChestBounds
 
         if(RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.TryGetLocalBounds:290",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.TryGetLocalBounds:290",
                 message: $"ChestBounds.TryGetLocalBounds: returns {found} - inputs (root={root}, " +
                     $"forceVisible={forceVisible})");
         }
@@ -239,7 +239,7 @@ internal static class ChestBounds
         }
         if(RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.CollectColliders",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.CollectColliders",
                 message: $"ChestBounds.CollectColliders: returns {found} (root={root})");
         }
         return found;
@@ -255,7 +255,7 @@ internal static class ChestBounds
         {
             var mesh = meshFilter.sharedMesh;
             // A MeshFilter without a mesh is skipped too.
-            if (mesh == null || meshFilter.gameObject.name == "chestsnap_marker") // the mod's own markers do not count
+            if (mesh == null || meshFilter.gameObject.name == SnapMarkers.MarkerName) // the mod's own markers do not count
                 continue;
             SnapBoundsMath.Encapsulate(ref bounds, ref found,
                 worldToRoot * meshFilter.transform.localToWorldMatrix,
@@ -264,7 +264,7 @@ internal static class ChestBounds
 
         if(RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.CollectMeshes",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.CollectMeshes",
                 message: $"ChestBounds.CollectMeshes: returns {found} (root={root})");
         }
         return found;
@@ -305,7 +305,7 @@ internal static class ChestBounds
                 
         if(RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.EnsureVisibleBox:669",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.EnsureVisibleBox:669",
                 message: $"ChestBounds.EnsureVisibleBox: returns - inputs (root={root}, prefabName={prefabName}, " +
                     $"measured={measured})");
         }
@@ -344,7 +344,7 @@ internal static class ChestBounds
 
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.MeasureSolid",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.MeasureSolid",
                 message: $"ChestBounds.MeasureSolid: returns {found} (layer={layer}, onSnapLayer={onSnapLayer})");
         }
 
@@ -366,7 +366,7 @@ internal static class ChestBounds
         
         if (RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.SticksOut",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.SticksOut",
                 message: $"ChestBounds.SticksOut: returns {result} (over={over}, under={under})");
         }
         return result;
@@ -397,7 +397,7 @@ internal static class ChestBounds
     {
         if(RuleLog.IsOn())
         {
-            ModLog.Every(flow: 2, key: "ChestBounds.ResetSupportColliders",
+            ModLog.Every(flow: RuleLog.StatusSeconds, key: "ChestBounds.ResetSupportColliders",
                 message: $"ChestBounds.ResetSupportColliders(root={root})");
         }
         // A root without a WearNTear is left untouched.

@@ -49,14 +49,14 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             // is off; the same pattern recurs throughout.
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.Wants", 2, $"ChestIdentity.Wants(go={go})");
+            ModLog.Every("ChestIdentity.Wants", RuleLog.StatusSeconds, $"ChestIdentity.Wants(go={go})");
             }
             // Wants honours the PrefabsOn switch through Source, while IsChest below does not, so
             // a piece can count as a chest yet get no snap points when the switch is off.
             bool __result = Source(go) != null;
             if (RuleLog.IsOn() )
             {
-            ModLog.Every("ChestIdentity.Wants:68", 2, $"ChestIdentity.Wants: returns {__result}");
+            ModLog.Every("ChestIdentity.Wants:68", RuleLog.StatusSeconds, $"ChestIdentity.Wants: returns {__result}");
             }
             return __result;
         }
@@ -73,13 +73,13 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.Source", 2, $"ChestIdentity.Source(go={go})");
+            ModLog.Every("ChestIdentity.Source", RuleLog.StatusSeconds, $"ChestIdentity.Source(go={go})");
             }
             // With PrefabsOn false this short-circuits to null without classifying the object.
             string __result = ModSettings.PrefabsOn ? Kind(go) : null;
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.Source:75", 2, "ChestIdentity.Source: returns " + __result);
+            ModLog.Every("ChestIdentity.Source:75", RuleLog.StatusSeconds, "ChestIdentity.Source: returns " + __result);
             }
             return __result;
         }
@@ -92,13 +92,13 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.IsChest", 2, $"ChestIdentity.IsChest(go={go})");
+            ModLog.Every("ChestIdentity.IsChest", RuleLog.StatusSeconds, $"ChestIdentity.IsChest(go={go})");
             }
             // Unlike Wants, this calls Kind directly and ignores PrefabsOn.
             bool __result = Kind(go) != null;
             if (RuleLog.IsOn() )
             {
-            ModLog.Every("ChestIdentity.IsChest:82", 2, $"ChestIdentity.IsChest: returns {__result}");
+            ModLog.Every("ChestIdentity.IsChest:82", RuleLog.StatusSeconds, $"ChestIdentity.IsChest: returns {__result}");
             }
             return __result;
         }
@@ -113,7 +113,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.Kind", 2, $"ChestIdentity.Kind(go={go})");
+            ModLog.Every("ChestIdentity.Kind", RuleLog.StatusSeconds, $"ChestIdentity.Kind(go={go})");
             }
     // All the set lookups below use this one stripped name rather than go.name.
     string name = GetPrefabName(go);
@@ -131,7 +131,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
     else { return_value = null; }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.Kind:224", 2, $"ChestIdentity.Kind: returns {(return_value ?? ("null"))} - inputs (go={go})");
+            ModLog.Every("ChestIdentity.Kind:224", RuleLog.StatusSeconds, $"ChestIdentity.Kind: returns {(return_value ?? ("null"))} - inputs (go={go})");
             }
             return return_value;
         }
@@ -143,7 +143,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.IsPlainContainer", 2, $"ChestIdentity.IsPlainContainer(go={go})");
+            ModLog.Every("ChestIdentity.IsPlainContainer", RuleLog.StatusSeconds, $"ChestIdentity.IsPlainContainer(go={go})");
             }
             // GetComponent looks only at the object itself, not its children, so a Container on a
             // child does not make the piece qualify; the Ship and Vagon tests keep objects that
@@ -159,12 +159,12 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.GetPrefabName", 2, $"ChestIdentity.GetPrefabName(go={go})");
+            ModLog.Every("ChestIdentity.GetPrefabName", RuleLog.StatusSeconds, $"ChestIdentity.GetPrefabName(go={go})");
             }
             string __result = PrefabNames.StripClone(go.name);
             if (RuleLog.IsOn() )
             {
-            ModLog.Every("ChestIdentity.GetPrefabName:114", 2, "ChestIdentity.GetPrefabName: returns " + __result);
+            ModLog.Every("ChestIdentity.GetPrefabName:114", RuleLog.StatusSeconds, "ChestIdentity.GetPrefabName: returns " + __result);
             }
             return __result;
         }
@@ -206,7 +206,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                ModLog.Every("ChestSnapPoints.Apply:35", 2, $"ChestSnapPoints.Apply: returns - inputs (piece={piece}, refresh={refresh})");
+                ModLog.Every("ChestSnapPoints.Apply:35", RuleLog.StatusSeconds, $"ChestSnapPoints.Apply: returns - inputs (piece={piece}, refresh={refresh})");
                 }
                 return;
             }
@@ -281,7 +281,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             Piece[] pieces = UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None);
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.RefreshAll", 2, $"ChestSnapPoints.RefreshAll: {pieces.Length} loaded piece(s) checked");
+            ModLog.Every("ChestSnapPoints.RefreshAll", RuleLog.StatusSeconds, $"ChestSnapPoints.RefreshAll: {pieces.Length} loaded piece(s) checked");
             }
             foreach (Piece piece in pieces)
             {
@@ -296,12 +296,12 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.HasPoints", 2, $"ChestSnapPoints.HasPoints(root={root})");
+            ModLog.Every("ChestSnapPoints.HasPoints", RuleLog.StatusSeconds, $"ChestSnapPoints.HasPoints(root={root})");
             }
             bool __result = CountPoints(root) > 0;
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.HasPoints:122", 2, $"ChestSnapPoints.HasPoints: returns {__result}");
+            ModLog.Every("ChestSnapPoints.HasPoints:122", RuleLog.StatusSeconds, $"ChestSnapPoints.HasPoints: returns {__result}");
             }
             return __result;
         }
@@ -315,7 +315,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.CountPoints", 2, $"ChestSnapPoints.CountPoints(root={root})");
+            ModLog.Every("ChestSnapPoints.CountPoints", RuleLog.StatusSeconds, $"ChestSnapPoints.CountPoints(root={root})");
             }
             int count = 0;
             // Only direct children are scanned; the ChestSnapVisibleBox child lacks the prefix and
@@ -329,7 +329,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.CountPoints:132", 2, $"ChestSnapPoints.CountPoints: returns {count}");
+            ModLog.Every("ChestSnapPoints.CountPoints:132", RuleLog.StatusSeconds, $"ChestSnapPoints.CountPoints: returns {count}");
             }
             return count;
         }
@@ -342,7 +342,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.PointIndex", 2, $"ChestSnapPoints.PointIndex(t={t})");
+            ModLog.Every("ChestSnapPoints.PointIndex", RuleLog.StatusSeconds, $"ChestSnapPoints.PointIndex(t={t})");
             }
             // A prefixed name that is not in the layout still gets −1 from IndexOfObjectName, so
             // callers need only test for a non-negative index.
@@ -364,7 +364,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.AddPoints", 2, $"ChestSnapPoints.AddPoints(root={root}, prefabName={prefabName})");
+            ModLog.Every("ChestSnapPoints.AddPoints", RuleLog.StatusSeconds, $"ChestSnapPoints.AddPoints(root={root}, prefabName={prefabName})");
             }
             // The box is ensured before the positions are measured; if measuring then fails, the
             // method returns without adding any point.
@@ -373,7 +373,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                ModLog.Every("ChestSnapPoints.AddPoints:344", 2, $"ChestSnapPoints.AddPoints: returns - inputs (root={root}, " + "prefabName=" + prefabName + ")");
+                ModLog.Every("ChestSnapPoints.AddPoints:344", RuleLog.StatusSeconds, $"ChestSnapPoints.AddPoints: returns - inputs (root={root}, " + "prefabName=" + prefabName + ")");
                 }
                 return;
             }
@@ -404,7 +404,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.Reposition", 2, $"ChestSnapPoints.Reposition(root={root}, prefabName={prefabName})");
+            ModLog.Every("ChestSnapPoints.Reposition", RuleLog.StatusSeconds, $"ChestSnapPoints.Reposition(root={root}, prefabName={prefabName})");
             }
             // Unlike AddPoints, this resizes an existing box rather than ensuring one.
             ChestBounds.SyncVisibleBox(root, prefabName);
@@ -412,7 +412,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                ModLog.Every("ChestSnapPoints.Reposition:379", 2, $"ChestSnapPoints.Reposition: returns - inputs (root={root}, " + "prefabName=" + prefabName + ")");
+                ModLog.Every("ChestSnapPoints.Reposition:379", RuleLog.StatusSeconds, $"ChestSnapPoints.Reposition: returns - inputs (root={root}, " + "prefabName=" + prefabName + ")");
                 }
                 return;
             }
@@ -438,7 +438,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.RemovePoints", 2, $"ChestSnapPoints.RemovePoints(root={root})");
+            ModLog.Every("ChestSnapPoints.RemovePoints", RuleLog.StatusSeconds, $"ChestSnapPoints.RemovePoints(root={root})");
             }
             for (int i = root.childCount - 1; i >= 0; i--)
             {
@@ -446,7 +446,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
                 // The box is matched by its exact name, case included. Its removal also resets the
                 // root's support colliders, and the continue skips the prefix test, which the box
                 // name would fail anyway.
-                if (t.name == "ChestSnapVisibleBox")
+                if (t.name == ChestBounds.VisibleBoxName)
                 {
                     UnityEngine.Object.Destroy(t.gameObject);
                     ChestBounds.ResetSupportColliders(root);
@@ -523,7 +523,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             Included = included;
             if (RuleLog.IsOn())
             {
-            ModLog.Every("PrefabSets.Rebuild", 2, $"PrefabSets.Rebuild: {Included.Count} included ({ExtraSet.Count} extra), {Excluded.Count} excluded");
+            ModLog.Every("PrefabSets.Rebuild", RuleLog.StatusSeconds, $"PrefabSets.Rebuild: {Included.Count} included ({ExtraSet.Count} extra), {Excluded.Count} excluded");
             }
             // Refresh runs only after all three sets are replaced, so whatever it triggers sees
             // the new lists.
@@ -552,7 +552,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapBoundsMath.EncapsulateVisibleMeshes", 2, $"SnapBoundsMath.EncapsulateVisibleMeshes(root={root}, worldToRoot={worldToRoot}, bounds={bounds}, " + $"found={found})");
+            ModLog.Every("SnapBoundsMath.EncapsulateVisibleMeshes", RuleLog.StatusSeconds, $"SnapBoundsMath.EncapsulateVisibleMeshes(root={root}, worldToRoot={worldToRoot}, bounds={bounds}, " + $"found={found})");
             }
             // Passing true includes inactive renderers in the search; IsSeenOnClosedChest then
             // filters them by each object's activeSelf up to the root, so the result does not
@@ -591,10 +591,10 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
     // Stopping at root.parent makes the walk include root itself; when root has no parent, stop is
     // null and the walk ends at root anyway. The case-insensitive open test skips any name
     // containing open, in any case, so opened parts stay out of the measured box.
-    __result = (objectName != "chestsnap_marker") && (objectName.IndexOf("open", StringComparison.OrdinalIgnoreCase) < 0) && ActiveUpTo(mr.transform, root.parent); }
+    __result = (objectName != SnapMarkers.MarkerName) && (objectName.IndexOf("open", StringComparison.OrdinalIgnoreCase) < 0) && ActiveUpTo(mr.transform, root.parent); }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapBoundsMath.IsSeenOnClosedChest:255", 2, $"SnapBoundsMath.IsSeenOnClosedChest: returns {__result} (mr={mr})");
+            ModLog.Every("SnapBoundsMath.IsSeenOnClosedChest:255", RuleLog.StatusSeconds, $"SnapBoundsMath.IsSeenOnClosedChest: returns {__result} (mr={mr})");
             }
             return __result;
         }
@@ -611,7 +611,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapBoundsMath.ActiveUpTo", 2, $"SnapBoundsMath.ActiveUpTo: returns {active} (start={start}, stop={stop})");
+            ModLog.Every("SnapBoundsMath.ActiveUpTo", RuleLog.StatusSeconds, $"SnapBoundsMath.ActiveUpTo: returns {active} (start={start}, stop={stop})");
             }
             return active;
         }
@@ -625,7 +625,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapBoundsMath.TryGetColliderBox", 2, $"SnapBoundsMath.TryGetColliderBox(col={col})");
+            ModLog.Every("SnapBoundsMath.TryGetColliderBox", RuleLog.StatusSeconds, $"SnapBoundsMath.TryGetColliderBox(col={col})");
             }
             bool __result = true;
             // Every case gives center and size in the collider's own local space, before its
@@ -639,7 +639,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
                 case SphereCollider sphere:
                     center = sphere.center;
                     // A sphere becomes a cube of side 2r; e.g. radius 0.5 gives (1, 1, 1).
-                    size = Vector3.one * (sphere.radius * 2f);
+                    size = Vector3.one * (sphere.radius * Diameter);
                     break;
                 case CapsuleCollider capsule:
                     center = capsule.center;
@@ -658,14 +658,14 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapBoundsMath.TryGetColliderBox:87", 2, $"SnapBoundsMath.TryGetColliderBox: returns {__result} - inputs (col={col})");
+            ModLog.Every("SnapBoundsMath.TryGetColliderBox:87", RuleLog.StatusSeconds, $"SnapBoundsMath.TryGetColliderBox: returns {__result} - inputs (col={col})");
             }
             return __result;
         }
 
         private static Vector3 CapsuleSize(CapsuleCollider capsule)
         {
-            float diameter = capsule.radius * 2f;
+            float diameter = capsule.radius * Diameter;
             // A capsule's height includes its end caps, and a height under the diameter leaves a
             // sphere, hence the Max; e.g. radius 0.5 and height 0.6 give a length of 1, not 0.6.
             float totalLength = Mathf.Max(capsule.height, diameter);
@@ -682,7 +682,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapBoundsMath.CapsuleSize", 2, $"SnapBoundsMath.CapsuleSize: returns {(result)} (direction={capsule.direction})");
+            ModLog.Every("SnapBoundsMath.CapsuleSize", RuleLog.StatusSeconds, $"SnapBoundsMath.CapsuleSize: returns {(result)} (direction={capsule.direction})");
             }
             return result;
         }
@@ -693,7 +693,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapBoundsMath.Encapsulate", 2, $"SnapBoundsMath.Encapsulate(bounds={bounds}, found={found}, m={m}, center={center}, size={size})");
+            ModLog.Every("SnapBoundsMath.Encapsulate", RuleLog.StatusSeconds, $"SnapBoundsMath.Encapsulate(bounds={bounds}, found={found}, m={m}, center={center}, size={size})");
             }
             // Bits 0, 1 and 2 of i pick the sign on x, y and z, so i runs through all eight
             // corners: 0 is (−,−,−), 3 is (+,+,−) and 7 is (+,+,+).
@@ -748,7 +748,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             bool __result = TokenKey == other.TokenKey;
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapDef.Equals", 2, $"SnapDef.Equals: returns {__result} for {TokenKey} and {other.TokenKey}");
+            ModLog.Every("SnapDef.Equals", RuleLog.StatusSeconds, $"SnapDef.Equals: returns {__result} for {TokenKey} and {other.TokenKey}");
             }
             return __result;
         }
@@ -757,7 +757,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             bool __result = obj is SnapDef other && Equals(other);
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapDef.Equals(object)", 2, $"SnapDef.Equals(object): returns {__result} for {TokenKey}");
+            ModLog.Every("SnapDef.Equals(object)", RuleLog.StatusSeconds, $"SnapDef.Equals(object): returns {__result} for {TokenKey}");
             }
             return __result;
         }
@@ -768,7 +768,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             int __result = TokenKey == null ? 0 : TokenKey.GetHashCode();
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapDef.GetHashCode", 2, $"SnapDef.GetHashCode: returns {__result} for {TokenKey}");
+            ModLog.Every("SnapDef.GetHashCode", RuleLog.StatusSeconds, $"SnapDef.GetHashCode: returns {__result} for {TokenKey}");
             }
             return __result;
         }
@@ -847,7 +847,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapLayout.IndexOfObjectName", 2, "SnapLayout.IndexOfObjectName(objectName=" + objectName + ")");
+            ModLog.Every("SnapLayout.IndexOfObjectName", RuleLog.StatusSeconds, "SnapLayout.IndexOfObjectName(objectName=" + objectName + ")");
             }
     int found = -1;
     // The loop stops at the first match. The comparison is ordinal, so $ChestSnap_Top_Center finds
@@ -858,7 +858,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
     }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapLayout.IndexOfObjectName:118", 2, $"SnapLayout.IndexOfObjectName: returns {found} - inputs (objectName={objectName})");
+            ModLog.Every("SnapLayout.IndexOfObjectName:118", RuleLog.StatusSeconds, $"SnapLayout.IndexOfObjectName: returns {found} - inputs (objectName={objectName})");
             }
             return found;
         }
@@ -870,7 +870,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapLayout.TryFindPoint", 2, "SnapLayout.TryFindPoint(key=" + key + ")");
+            ModLog.Every("SnapLayout.TryFindPoint", RuleLog.StatusSeconds, "SnapLayout.TryFindPoint(key=" + key + ")");
             }
             index = -1;
             if (!string.IsNullOrWhiteSpace(key))
@@ -896,7 +896,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             bool found = index >= 0;
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapLayout.TryFindPoint:199", 2, $"SnapLayout.TryFindPoint: returns {found}, index {index} - inputs (key={key})");
+            ModLog.Every("SnapLayout.TryFindPoint:199", RuleLog.StatusSeconds, $"SnapLayout.TryFindPoint: returns {found}, index {index} - inputs (key={key})");
             }
             return found;
         }
@@ -914,7 +914,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
     }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapLayout.IndexOfEnglishName", 2, $"SnapLayout.IndexOfEnglishName: returns {found} (normalized={normalized})");
+            ModLog.Every("SnapLayout.IndexOfEnglishName", RuleLog.StatusSeconds, $"SnapLayout.IndexOfEnglishName: returns {found} (normalized={normalized})");
             }
             return found;
         }

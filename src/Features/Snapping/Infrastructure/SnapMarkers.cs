@@ -55,7 +55,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure {
         /// </summary>
         internal static void Sync(Transform chest) {
             if (RuleLog.IsOn()) {
-                ModLog.Every("SnapMarkers.Sync", 2d, "SnapMarkers.Sync(chest=" + chest + ")");
+                ModLog.Every("SnapMarkers.Sync", RuleLog.StatusSeconds, "SnapMarkers.Sync(chest=" + chest + ")");
             }
             for (int i = 0; i < chest.childCount; i++) {
                 Transform child = chest.GetChild(i);
@@ -80,7 +80,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure {
 
         private static void CreateMarker(Transform point, bool isCorner) {
             if (RuleLog.IsOn()) {
-                ModLog.Every("SnapMarkers.CreateMarker", 2d, "SnapMarkers.CreateMarker(point=" + point + ", isCorner=" + isCorner + ")");
+                ModLog.Every("SnapMarkers.CreateMarker", RuleLog.StatusSeconds, "SnapMarkers.CreateMarker(point=" + point + ", isCorner=" + isCorner + ")");
             }
             EnsureAssets();
             GameObject markerObject = new GameObject(MarkerName);
@@ -117,10 +117,10 @@ namespace ChestSnapping.Features.Snapping.Infrastructure {
             // too.
             if (_sphere != null) {
                 if (RuleLog.IsOn()) {
-                    ModLog.Every("SnapMarkers.EnsureAssets:83", 2d, "SnapMarkers.EnsureAssets: already made (sphere " + _sphere.name + ")");
+                    ModLog.Every("SnapMarkers.EnsureAssets:83", RuleLog.StatusSeconds, "SnapMarkers.EnsureAssets: already made (sphere " + _sphere.name + ")");
                 }
                 if (RuleLog.IsOn()) {
-                    ModLog.Every("SnapMarkers.EnsureAssets:110", 2d, "SnapMarkers.EnsureAssets: returns - assets made, sphere " + _sphere?.name);
+                    ModLog.Every("SnapMarkers.EnsureAssets:110", RuleLog.StatusSeconds, "SnapMarkers.EnsureAssets: returns - assets made, sphere " + _sphere?.name);
                 }
                 return;
             }
@@ -138,7 +138,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure {
         /// <summary>An unlit material of this colour, so it shows in dark corners as well as in daylight.</summary>
         private static Material MakeMaterial(Color color, Material fallback) {
             if (RuleLog.IsOn()) {
-                ModLog.Every("SnapMarkers.MakeMaterial", 2d, "SnapMarkers.MakeMaterial(color=" + color + ", fallback=" + fallback + ")");
+                ModLog.Every("SnapMarkers.MakeMaterial", RuleLog.StatusSeconds, "SnapMarkers.MakeMaterial(color=" + color + ", fallback=" + fallback + ")");
             }
             // Shader.Find returns null for a shader that isn't present, so two unlit shaders are
             // tried in turn. Only when both are missing is the primitive's material copied and
@@ -150,7 +150,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure {
             Material material = shader != null ? new Material(shader) : new Material(fallback);
             material.color = color;
             if (RuleLog.IsOn()) {
-                ModLog.Every("SnapMarkers.MakeMaterial:105", 2d, "SnapMarkers.MakeMaterial: returns " + material);
+                ModLog.Every("SnapMarkers.MakeMaterial:105", RuleLog.StatusSeconds, "SnapMarkers.MakeMaterial: returns " + material);
             }
             return material;
         }

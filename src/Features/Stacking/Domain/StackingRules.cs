@@ -17,7 +17,7 @@ internal static class StackingRules
     {
         if (RuleLog.IsOn())
         {
-            RuleLog.Every(seconds: 2, key: "StackingRules.NeedsSupportOverride",
+            RuleLog.Every(seconds: RuleLog.StatusSeconds, key: "StackingRules.NeedsSupportOverride",
                 message: $"StackingRules.NeedsSupportOverride(ghostIsChest={ghostIsChest}, hitIsChest={hitIsChest}, " +
                     $"hitSupports={hitSupports})");
         }
@@ -29,7 +29,7 @@ internal static class StackingRules
 
         if (RuleLog.IsOn())
         {
-            RuleLog.Every(seconds: 2, key: "StackingRules.NeedsSupportOverride:20",
+            RuleLog.Every(seconds: RuleLog.StatusSeconds, key: "StackingRules.NeedsSupportOverride:20",
                 message: $"StackingRules.NeedsSupportOverride: returns {result}");
         }
 

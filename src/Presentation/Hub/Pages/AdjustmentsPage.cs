@@ -127,7 +127,7 @@ namespace ChestSnapping.Presentation.Hub.Pages
             // The field's change callback keeps draft current, and the button reads draft when
             // clicked, so it adds whatever is typed at that moment.
             string draft = typed;
-            TextField field = UiControls.TextField(draft, 80, v => draft = v);
+            TextField field = UiControls.TextField(draft, AdjustmentKeys.MaxNameLength, v => draft = v);
             field.style.minWidth = FieldMinWidth;
             field.style.flexGrow = 1f;
             List<string> known = new List<string>();
