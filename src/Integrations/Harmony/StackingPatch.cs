@@ -120,18 +120,18 @@ internal static class StackingPatch
         hitPiece = null;
 
         // The ray starts at the camera, not at the ghost, and reaches at most RayLength metres.
-        bool hit = Physics.Raycast(aim.position, aim.forward, out var hitinfo, RayLength, mask);
+        bool hit = Physics.Raycast(aim.position, aim.forward, out var hitInfo, RayLength, mask);
         // A collider with an attached rigidbody is treated like no hit, so vanilla placement
         // decides alone.
-        var result = hit && hitinfo.collider != null && hitinfo.collider.attachedRigidbody == null;
+        var result = hit && hitInfo.collider != null && hitInfo.collider.attachedRigidbody == null;
 
 
         if (result)
         {   
             // This searches the collider's own object and its ancestors. A collider with no Piece
             // above it yields null.
-            hitPiece = hitinfo.collider.GetComponentInParent<Piece>();
-            ModLog.Verbose($"StackingPatch: ray hit {hitinfo.collider.name}, piece {(hitPiece == null ? "none" : hitPiece.name)}");
+            hitPiece = hitInfo.collider.GetComponentInParent<Piece>();
+            ModLog.Verbose($"StackingPatch: ray hit {hitInfo.collider.name}, piece {(hitPiece == null ? "none" : hitPiece.name)}");
 
             return result;
         }
@@ -142,7 +142,7 @@ internal static class StackingPatch
             // This only picks a more precise log message; result is already false.
             if (hit)
             {
-                detail = "ray hit " + (hitinfo.collider == null ? "no collider" : hitinfo.collider.name + " (has a rigidbody)");
+                detail = "ray hit " + (hitInfo.collider == null ? "no collider" : hitInfo.collider.name + " (has a rigidbody)");
             }
 
             ModLog.Verbose($"StackingPatch: {detail} - vanilla decides");

@@ -49,7 +49,7 @@ namespace ChestSnapping.Presentation.Console
 
             // Falls back to an empty record so the printing below needs no null checks on Shift,
             // Grow or Points.
-            PrefabAdjust adj = ChestSnapPoints_Adjust(name);
+            PrefabAdjust adj = SavedAdjustment(name);
             CommandUtil.Print("  Measured box: center " + CommandUtil.Fmt(bounds.center) + "  size " + CommandUtil.Fmt(bounds.size));
             CommandUtil.Print("  shift " + CommandUtil.Fmt(adj.Shift) + "   grow " + CommandUtil.Fmt(adj.Grow));
             CommandUtil.Print("  Local positions (after adjustments):");
@@ -100,15 +100,15 @@ namespace ChestSnapping.Presentation.Console
             return result;
         }
 
-        private static PrefabAdjust ChestSnapPoints_Adjust(string name)
+        private static PrefabAdjust SavedAdjustment(string name)
         {
             if (RuleLog.IsOn())
-                ModLog.Verbose("InfoCommand.ChestSnapPoints_Adjust(name=" + name + ")");
+                ModLog.Verbose("InfoCommand.SavedAdjustment(name=" + name + ")");
             // A chest never adjusted gets a fresh PrefabAdjust that is used only for printing and
             // is never passed to SnapAdjustments.
             PrefabAdjust result = SnapAdjustments.Get(name) ?? new PrefabAdjust();
             if (RuleLog.IsOn())
-                ModLog.Verbose($"InfoCommand.ChestSnapPoints_Offsets - returns {result} (line 499)");
+                ModLog.Verbose($"InfoCommand.SavedAdjustment - returns {result} (line 499)");
             return result;
         }
 

@@ -59,9 +59,8 @@ namespace ChestSnapping.Presentation.Console
 
         private static bool? Word(string word)
         {
-            bool? result;
             // Stays null unless the word is found in one of the lists.
-            result = default(bool?);
+            bool? result = null;
             if (Array.IndexOf(OnWords, word) >= 0)
                 result = true;
             else if (Array.IndexOf(OffWords, word) >= 0)

@@ -10,12 +10,10 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
 using ChestSnapping.Features.Snapping.Infrastructure;
 using HarmonyLib;
 using KydlCore.Common;
 using UnityEngine;
-using Logger = BepInEx.Logging.Logger;
 
 namespace ChestSnapping.Testing.TestHooks
 {
@@ -201,7 +199,7 @@ namespace ChestSnapping.Testing.TestHooks
 				if (go == null || go.GetComponent<Piece>() == null || go.GetComponent<Container>() == null) continue;
 				// Every number in a message is a measurement the test could have
 				// got for itself - and one that answers which container is bigger.
-				var box = ChestSnapping.Features.Snapping.Infrastructure.ChestBounds.TryGetLocalBounds(go.transform, out var b)
+				var box = ChestBounds.TryGetLocalBounds(go.transform, out var b)
 					? b.size.ToString("0.00")
 					: "no box";
 				names.Add(go.name + "=" + (ChestIdentity.Source(go) ?? "none") + " " + box +

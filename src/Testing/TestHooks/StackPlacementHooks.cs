@@ -10,14 +10,12 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Reflection.Emit;
 using System.Text;
 using ChestSnapping.Core;
 using ChestSnapping.Features.Snapping.Infrastructure;
 using HarmonyLib;
 using KydlCore.Common;
 using UnityEngine;
-using Logger = BepInEx.Logging.Logger;
 
 namespace ChestSnapping.Testing.TestHooks
 {
@@ -68,19 +66,19 @@ namespace ChestSnapping.Testing.TestHooks
 			// Each later step runs only while no problem message is set, so the first failure is
 			// the one returned: no lower chest, then no bounds on it, then no bounds on the new
 			// prefab.
-			var lower = FindLower(player, onPrefab, index, onIndex, out var lowerPiece);
+			var problem = FindLower(player, onPrefab, index, onIndex, out var lowerPiece);
 			Bounds lowerBox = default, topBox = default;
 			GameObject ghost = null;
-			if (lower == null && !ChestSnapping.Features.Snapping.Infrastructure.ChestBounds.TryGetLocalBounds(lowerPiece.transform, out lowerBox))
-				lower = "no bounds on the lower chest";
-			if (lower == null)
+			if (problem == null && !ChestBounds.TryGetLocalBounds(lowerPiece.transform, out lowerBox))
+				problem = "no bounds on the lower chest";
+			if (problem == null)
 			{
 				// This is the prefab itself, not an instance. It is only measured here, and
 				// PlaceReal makes the copy.
 				ghost = ModTestHooks.Prefab(prefab);
-				lower = ChestSnapping.Features.Snapping.Infrastructure.ChestBounds.TryGetLocalBounds(ghost.transform, out topBox) ? null : "no bounds on " + prefab;
+				problem = ChestBounds.TryGetLocalBounds(ghost.transform, out topBox) ? null : "no bounds on " + prefab;
 			}
-			if (lower != null) return lower;
+			if (problem != null) return problem;
 
 			// Centred on the top face of the lower chest, with the new piece's
 			// bottom resting on it. A chest below lends the new piece its rotation.
@@ -200,7 +198,7 @@ namespace ChestSnapping.Testing.TestHooks
 		internal static Transform FindPoint(Transform root, int index)
 		{
 			// An index outside SnapLayout.Points throws instead of returning null.
-			var name = ChestSnapping.Features.Snapping.Infrastructure.SnapLayout.Points[index].ObjectName;
+			var name = SnapLayout.Points[index].ObjectName;
 			Transform found = null;
 			// Only direct children are searched, and the first one with a matching name wins.
 			for (var i = 0; found == null && i < root.childCount; i++)
@@ -287,7 +285,7 @@ namespace ChestSnapping.Testing.TestHooks
 			// that case the player's side is used instead, and this fallback keeps any height
 			// difference.
 			if (outward.sqrMagnitude < MinOutward) outward = player.transform.position - pointPosition;
-			var synthetic = pointPosition + outward.normalized * AimDistance + Vector3.up * AimHeight;
+			var cameraPosition = pointPosition + outward.normalized * AimDistance + Vector3.up * AimHeight;
 
 			// A point near the bottom of the target is aimed at a little higher.
 			var lift = pointPosition.y < furnitureCenter.y + BottomCornerBand
@@ -295,8 +293,8 @@ namespace ChestSnapping.Testing.TestHooks
 
 			// Aim a little inside the point, back towards the piece.
 			aimAt = pointPosition + -outward.normalized * AimInset + lift;
-			if (RuleLog.IsOn()) ModLog.Verbose($"StackPlacementHooks.AimFrom: returns {synthetic}, aimAt {aimAt}");
-			return synthetic;
+			if (RuleLog.IsOn()) ModLog.Verbose($"StackPlacementHooks.AimFrom: returns {cameraPosition}, aimAt {aimAt}");
+			return cameraPosition;
 		}
 
 		private static GameObject MakeGhost(string prefab)
@@ -410,11 +408,11 @@ namespace ChestSnapping.Testing.TestHooks
 			const int NearestPoints = 3;
 			const float SearchRadius = 10f;
 			var pts = new List<Transform>();
-			var chars = new List<Piece>();
+			var pieces = new List<Piece>();
 			// Snap points are gathered within 10 units of the ghost's origin and then sorted by
 			// distance to the ghost point, not to the origin. When fewer than three are found,
 			// only those are printed.
-			Piece.GetSnapPoints(ghost.transform.position, SearchRadius, pts, chars);
+			Piece.GetSnapPoints(ghost.transform.position, SearchRadius, pts, pieces);
 			pts.Sort((x, y) => Vector3.Distance(x.position, ghostPointTransform.position)
 				.CompareTo(Vector3.Distance(y.position, ghostPointTransform.position)));
 			for (var i = 0; i < Mathf.Min(NearestPoints, pts.Count); i++)

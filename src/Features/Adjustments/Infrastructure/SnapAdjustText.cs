@@ -105,21 +105,21 @@ namespace ChestSnapping.Features.Adjustments.Infrastructure {
             }
 
             v                       = Vector3.zero;
-            var part           = csv.Split(',');
+            var parts          = csv.Split(',');
             float x = 0f, y = 0f, z = 0f;
 
             // Needs exactly three parts: "1,2" and "1,2,3,4" fail, and so does "1,,2" because an
             // empty part does not parse. On failure v stays zero.
-            var ok             = part.Length == 3
-                                      && TryParseFloat(part[0],out x)
-                                      && TryParseFloat(part[1],out y)
-                                      && TryParseFloat(part[2],out z);
+            var ok             = parts.Length == 3
+                                      && TryParseFloat(parts[0],out x)
+                                      && TryParseFloat(parts[1],out y)
+                                      && TryParseFloat(parts[2],out z);
             if (ok) {
                 v               = new Vector3(x,y,z);
             }
 
             if (RuleLog.IsOn()) {
-                ModLog.Every("SnapAdjustText.TryParseVector:167", RuleLog.StatusSeconds, $"SnapAdjustText.TryParseVector: returns {ok}, v={v} ({part.Length} part(s)) - inputs "+
+                ModLog.Every("SnapAdjustText.TryParseVector:167", RuleLog.StatusSeconds, $"SnapAdjustText.TryParseVector: returns {ok}, v={v} ({parts.Length} part(s)) - inputs "+
                                                  $"(csv={csv})");
             }
             return ok;

@@ -85,8 +85,7 @@ namespace ChestSnapping.Features.Adjustments.Infrastructure {
 
             // When ModSettings.OffsetsOn is false this returns null without looking the prefab up,
             // so stored adjustments stop applying but are not deleted.
-            var settings            = ModSettings.OffsetsOn;
-            var adjustment          = settings ? Get(prefab) : null;
+            var adjustment          = ModSettings.OffsetsOn ? Get(prefab) : null;
 
             if (RuleLog.IsOn()) {
                 ModLog.Every("SnapAdjustments.Active:96", RuleLog.StatusSeconds, $"SnapAdjustments.Active: returns {adjustment}");
@@ -144,12 +143,12 @@ namespace ChestSnapping.Features.Adjustments.Infrastructure {
                 ModLog.Every("SnapAdjustments.VisibleBoundsOn", RuleLog.StatusSeconds, $"SnapAdjustments.VisibleBoundsOn(prefab={prefab})");
             }
 
-            // A missing global setting counts as on and a missing legacy setting as off;
+            // A missing global switch counts as on and a missing global value as off;
             // VisibleBoundsRules.Effective combines them with the per-prefab value or null.
             var global              = ModSettings.GlobalVisibleBounds is null || ModSettings.GlobalVisibleBounds.Value;
-            var legacy              = ModSettings.VisibleBounds is not null && ModSettings.VisibleBounds.Value;
+            var globalValue         = ModSettings.VisibleBounds is not null && ModSettings.VisibleBounds.Value;
             
-            var shown               = VisibleBoundsRules.Effective(global,legacy,VisibleBoundsOf(prefab));
+            var shown               = VisibleBoundsRules.Effective(global,globalValue,VisibleBoundsOf(prefab));
             if (RuleLog.IsOn()) {
                 ModLog.Every("SnapAdjustments.VisibleBoundsOn:124", RuleLog.StatusSeconds, $"SnapAdjustments.VisibleBoundsOn: returns {shown} for '{prefab}'");
             }

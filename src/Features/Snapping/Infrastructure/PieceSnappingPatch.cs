@@ -53,12 +53,12 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             }
             // Wants honours the PrefabsOn switch through Source, while IsChest below does not, so
             // a piece can count as a chest yet get no snap points when the switch is off.
-            bool __result = Source(go) != null;
+            bool result = Source(go) != null;
             if (RuleLog.IsOn() )
             {
-            ModLog.Every("ChestIdentity.Wants:68", RuleLog.StatusSeconds, $"ChestIdentity.Wants: returns {__result}");
+            ModLog.Every("ChestIdentity.Wants:68", RuleLog.StatusSeconds, $"ChestIdentity.Wants: returns {result}");
             }
-            return __result;
+            return result;
         }
 
         /// <summary>
@@ -76,12 +76,12 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             ModLog.Every("ChestIdentity.Source", RuleLog.StatusSeconds, $"ChestIdentity.Source(go={go})");
             }
             // With PrefabsOn false this short-circuits to null without classifying the object.
-            string __result = ModSettings.PrefabsOn ? Kind(go) : null;
+            string result = ModSettings.PrefabsOn ? Kind(go) : null;
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.Source:75", RuleLog.StatusSeconds, "ChestIdentity.Source: returns " + __result);
+            ModLog.Every("ChestIdentity.Source:75", RuleLog.StatusSeconds, "ChestIdentity.Source: returns " + result);
             }
-            return __result;
+            return result;
         }
 
         /// <summary>
@@ -95,12 +95,12 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             ModLog.Every("ChestIdentity.IsChest", RuleLog.StatusSeconds, $"ChestIdentity.IsChest(go={go})");
             }
             // Unlike Wants, this calls Kind directly and ignores PrefabsOn.
-            bool __result = Kind(go) != null;
+            bool result = Kind(go) != null;
             if (RuleLog.IsOn() )
             {
-            ModLog.Every("ChestIdentity.IsChest:82", RuleLog.StatusSeconds, $"ChestIdentity.IsChest: returns {__result}");
+            ModLog.Every("ChestIdentity.IsChest:82", RuleLog.StatusSeconds, $"ChestIdentity.IsChest: returns {result}");
             }
-            return __result;
+            return result;
         }
         /// <summary>
         /// Where this object qualifies from — as a short tag for the diagnostic line — or
@@ -117,23 +117,23 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             }
     // All the set lookups below use this one stripped name rather than go.name.
     string name = GetPrefabName(go);
-    string return_value = null;
+    string kind = null;
     // The order of these tests fixes precedence. Excluded wins over every source, so listing a
     // built-in name there removes that chest. ExtraSet is checked before Included even though
     // Rebuild merges the extra names into Included, so an extra name is tagged extra rather than
     // default. Auto-detection comes last and only when enabled, so a listed name never depends on
     // the object's components.
-    if(PrefabSets.Excluded.Contains(name)) { return_value = null; }
-    else if (PrefabSets.ExtraSet.Contains(name)) { return_value = "extra"; }
-    else if (PrefabSets.Included.Contains(name)) { return_value = "default"; }
-    else if (ChestSnapping.Integrations.Api.ChestRegistry.Contains(name)) { return_value = "api"; }
-    else if (ModSettings.AutoDetectContainers.Value && IsPlainContainer(go)) { return_value = "auto"; }
-    else { return_value = null; }
+    if(PrefabSets.Excluded.Contains(name)) { kind = null; }
+    else if (PrefabSets.ExtraSet.Contains(name)) { kind = "extra"; }
+    else if (PrefabSets.Included.Contains(name)) { kind = "default"; }
+    else if (ChestSnapping.Integrations.Api.ChestRegistry.Contains(name)) { kind = "api"; }
+    else if (ModSettings.AutoDetectContainers.Value && IsPlainContainer(go)) { kind = "auto"; }
+    else { kind = null; }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestIdentity.Kind:224", RuleLog.StatusSeconds, $"ChestIdentity.Kind: returns {(return_value ?? ("null"))} - inputs (go={go})");
+            ModLog.Every("ChestIdentity.Kind:224", RuleLog.StatusSeconds, $"ChestIdentity.Kind: returns {(kind ?? ("null"))} - inputs (go={go})");
             }
-            return return_value;
+            return kind;
         }
         /// <summary>
         /// A solid test for "this is a container": a <see cref="Container"/> that is not a
@@ -161,12 +161,12 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             {
             ModLog.Every("ChestIdentity.GetPrefabName", RuleLog.StatusSeconds, $"ChestIdentity.GetPrefabName(go={go})");
             }
-            string __result = PrefabNames.StripClone(go.name);
+            string result = PrefabNames.StripClone(go.name);
             if (RuleLog.IsOn() )
             {
-            ModLog.Every("ChestIdentity.GetPrefabName:114", RuleLog.StatusSeconds, "ChestIdentity.GetPrefabName: returns " + __result);
+            ModLog.Every("ChestIdentity.GetPrefabName:114", RuleLog.StatusSeconds, "ChestIdentity.GetPrefabName: returns " + result);
             }
-            return __result;
+            return result;
         }
     }
 
@@ -298,12 +298,12 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             {
             ModLog.Every("ChestSnapPoints.HasPoints", RuleLog.StatusSeconds, $"ChestSnapPoints.HasPoints(root={root})");
             }
-            bool __result = CountPoints(root) > 0;
+            bool result = CountPoints(root) > 0;
             if (RuleLog.IsOn())
             {
-            ModLog.Every("ChestSnapPoints.HasPoints:122", RuleLog.StatusSeconds, $"ChestSnapPoints.HasPoints: returns {__result}");
+            ModLog.Every("ChestSnapPoints.HasPoints:122", RuleLog.StatusSeconds, $"ChestSnapPoints.HasPoints: returns {result}");
             }
-            return __result;
+            return result;
         }
 
         /// <summary>
@@ -585,18 +585,18 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         private static bool IsSeenOnClosedChest(MeshRenderer mr, Transform root)
         {
             // A null or disabled renderer fails here, before the name and activity checks run.
-            bool __result = mr != null && mr.enabled;
-    if(__result) {
+            bool result = mr != null && mr.enabled;
+    if(result) {
     string objectName = mr.gameObject.name;
     // Stopping at root.parent makes the walk include root itself; when root has no parent, stop is
     // null and the walk ends at root anyway. The case-insensitive open test skips any name
     // containing open, in any case, so opened parts stay out of the measured box.
-    __result = (objectName != SnapMarkers.MarkerName) && (objectName.IndexOf("open", StringComparison.OrdinalIgnoreCase) < 0) && ActiveUpTo(mr.transform, root.parent); }
+    result = (objectName != SnapMarkers.MarkerName) && (objectName.IndexOf("open", StringComparison.OrdinalIgnoreCase) < 0) && ActiveUpTo(mr.transform, root.parent); }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapBoundsMath.IsSeenOnClosedChest:255", RuleLog.StatusSeconds, $"SnapBoundsMath.IsSeenOnClosedChest: returns {__result} (mr={mr})");
+            ModLog.Every("SnapBoundsMath.IsSeenOnClosedChest:255", RuleLog.StatusSeconds, $"SnapBoundsMath.IsSeenOnClosedChest: returns {result} (mr={mr})");
             }
-            return __result;
+            return result;
         }
 
         private static bool ActiveUpTo(Transform start, Transform stop)
@@ -627,7 +627,7 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
             {
             ModLog.Every("SnapBoundsMath.TryGetColliderBox", RuleLog.StatusSeconds, $"SnapBoundsMath.TryGetColliderBox(col={col})");
             }
-            bool __result = true;
+            bool result = true;
             // Every case gives center and size in the collider's own local space, before its
             // transform's rotation or scale.
             switch (col)
@@ -653,14 +653,14 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
                 default:
                     center = Vector3.zero;
                     size = Vector3.zero;
-                    __result = false;
+                    result = false;
                     break;
             }
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapBoundsMath.TryGetColliderBox:87", RuleLog.StatusSeconds, $"SnapBoundsMath.TryGetColliderBox: returns {__result} - inputs (col={col})");
+            ModLog.Every("SnapBoundsMath.TryGetColliderBox:87", RuleLog.StatusSeconds, $"SnapBoundsMath.TryGetColliderBox: returns {result} - inputs (col={col})");
             }
-            return __result;
+            return result;
         }
 
         private static Vector3 CapsuleSize(CapsuleCollider capsule)
@@ -745,32 +745,32 @@ namespace ChestSnapping.Features.Snapping.Infrastructure
         /// </summary>
         public bool Equals(SnapDef other)
         {
-            bool __result = TokenKey == other.TokenKey;
+            bool result = TokenKey == other.TokenKey;
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapDef.Equals", RuleLog.StatusSeconds, $"SnapDef.Equals: returns {__result} for {TokenKey} and {other.TokenKey}");
+            ModLog.Every("SnapDef.Equals", RuleLog.StatusSeconds, $"SnapDef.Equals: returns {result} for {TokenKey} and {other.TokenKey}");
             }
-            return __result;
+            return result;
         }
         public override bool Equals(object obj)
         {
-            bool __result = obj is SnapDef other && Equals(other);
+            bool result = obj is SnapDef other && Equals(other);
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapDef.Equals(object)", RuleLog.StatusSeconds, $"SnapDef.Equals(object): returns {__result} for {TokenKey}");
+            ModLog.Every("SnapDef.Equals(object)", RuleLog.StatusSeconds, $"SnapDef.Equals(object): returns {result} for {TokenKey}");
             }
-            return __result;
+            return result;
         }
 
         public override int GetHashCode()
         {
             // A null key hashes to 0, matching Equals, where two null keys compare equal.
-            int __result = TokenKey == null ? 0 : TokenKey.GetHashCode();
+            int result = TokenKey == null ? 0 : TokenKey.GetHashCode();
             if (RuleLog.IsOn())
             {
-            ModLog.Every("SnapDef.GetHashCode", RuleLog.StatusSeconds, $"SnapDef.GetHashCode: returns {__result} for {TokenKey}");
+            ModLog.Every("SnapDef.GetHashCode", RuleLog.StatusSeconds, $"SnapDef.GetHashCode: returns {result} for {TokenKey}");
             }
-            return __result;
+            return result;
         }
         /// <summary>The name the game looks the snap point up by — the token key prefixed with <c>$</c>.</summary>
         internal string ObjectName
